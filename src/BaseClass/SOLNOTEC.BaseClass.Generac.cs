@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Crestron.DeviceDrivers.EntityModels;
+using Crestron.DeviceDrivers.EntityModel;
 using Newtonsoft.Json.Linq;
 
 namespace SOLNOTEC.BaseClass

@@ -84,6 +84,8 @@ namespace SOLNOTEC.License
             isOn = r;
             if (r)
                 startLogger();
+            else
+                Logger.Stop();
             if (onChanged != null)
                 onChanged(r);
         }

@@ -4,6 +4,8 @@ using System.Threading;
 
 namespace SOLNOTEC.Support
 {
+    public delegate void SOLNOTECAnalogChanged(ushort value);
+
     /// <summary>
     /// A 0..65535 analog with press-and-hold raise/lower, timed ramping, and change notification
     /// that never runs handlers inside the lock.
@@ -325,6 +327,7 @@ namespace SOLNOTEC.Support
                             if (cTimerId == anTimerId)
                             {
                                 anVpAnalogIncrement(raise);
+                                anNotify();
                             }
                         };
                     anTimer.Start();
