@@ -7,6 +7,9 @@ namespace SOLNOTEC.BaseClass
     /// </summary>
     public class SOLNOTECBaseDevice
     {
+        public Action<string> onConsole;
+        public Action<string, Exception> onException;
+
         public string ID { get; set; } = string.Empty;
         public string Name { get; set; } = string.Empty;
         public string URL { get; set; } = string.Empty;
