@@ -9,7 +9,6 @@ using System.Threading;
 using SOLNOTEC.SDK.Host;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Property;
-using SOLNOTEC.SDK.Property.UI;
 using SOLNOTEC.SDK.Enumerators;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
@@ -250,17 +249,12 @@ namespace SOLNOTEC.SDK.Generac
                     generac?.Dispose();
                     generac = new SOLNOTECGenerac();
                     g = generac;
-                    generac.URL = url;
-                    generac.UserName = user;
-                    generac.Password = pass;
                     generac.onConsole = isTesting ? (Action<string>)toConsole : null;
                     generac.onException = onException;
-                    generac.onDevice = handleDevice;
-                    generac.onUpdated = handleDevice;
-                    generac.Link();
-                    generac.Authenticate();
-                    generac.Login();
-                    generac.Start(getDevice());
+                    // Each generator reported is matched against the serial number asked for.
+                    generac.onAdd = (d) => handleDevice(d, url);
+                    generac.onUpdate = (d) => handleDevice(d, url);
+                    generac.Link(user, pass);
                 }
                 // Only the worker whose link is still current calls update(); a worker superseded
                 // by a later restart skips it.

@@ -12,9 +12,7 @@ using SOLNOTEC.License;
 using SOLNOTEC.Support;
 using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.Base;
-using SOLNOTEC.SDK.Base.UI;
 using SOLNOTEC.SDK.Property;
-using SOLNOTEC.SDK.Property.UI;
 
 namespace SOLNOTEC.SDK.Host
 {
@@ -195,7 +193,7 @@ namespace SOLNOTEC.SDK.Host
             return handleApplyConfigurationItemsReturn();
         }
 
-        protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        internal void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke("establishConfiguration");
             CPLLCIO.fillIn(nd.Args.Definition.Items);
