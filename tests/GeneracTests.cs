@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Newtonsoft.Json;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
+using SOLNOTEC.Support;
 using Xunit;
 
 namespace SOLNOTEC.Tests
@@ -136,6 +138,21 @@ namespace SOLNOTEC.Tests
             g.Dispose();
             Assert.False(g.isLinked);
             Assert.Equal(string.Empty, g.Raw("apparatus/list"));
+        }
+
+        [Fact]
+        public void PollingBacksOffWhileRoundsFail()
+        {
+            int ticks = 0;
+            using SOLNOTECPolling poller = new SOLNOTECPolling { onTimedout = () => Interlocked.Increment(ref ticks) };
+            poller.Start(1);
+            poller.Failed();
+            poller.Failed();
+            Thread.Sleep(2500);
+            Assert.Equal(0, ticks);
+            poller.Succeeded();
+            Thread.Sleep(1500);
+            Assert.Equal(1, ticks);
         }
 
         [Fact]

@@ -125,24 +125,23 @@ namespace Crestron.DeviceDrivers.EntityModel
 
         public void DeclareAction(string id)
         {
-            lock (hostLock)
-            {
-                if (Actions.Contains(id))
-                    return;
-                Actions.Add(id);
-            }
-            Changed?.Invoke("action", id);
+            declare(Actions, "action", id);
         }
 
         public void DeclareEvent(string id)
         {
+            declare(Events, "event", id);
+        }
+
+        private void declare(List<string> list, string kind, string id)
+        {
             lock (hostLock)
             {
-                if (Events.Contains(id))
+                if (list.Contains(id))
                     return;
-                Events.Add(id);
+                list.Add(id);
             }
-            Changed?.Invoke("event", id);
+            Changed?.Invoke(kind, id);
         }
 
         public void RaiseEvent(string id)
