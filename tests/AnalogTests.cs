@@ -16,7 +16,8 @@ namespace SOLNOTEC.Tests
             analog.onAnalog += v => { lock (seen) seen.Add(v); };
             analog.Raise(true);
             Assert.Equal(1, analog.uShortValue);
-            Thread.Sleep(300);
+            Assert.True(SpinWait.SpinUntil(() => analog.uShortValue == 2, 3000));
+            Thread.Sleep(100);
             analog.Raise(false);
             Assert.Equal(2, analog.uShortValue);
             analog.Lower(true);

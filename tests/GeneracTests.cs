@@ -151,8 +151,7 @@ namespace SOLNOTEC.Tests
             Thread.Sleep(2500);
             Assert.Equal(0, ticks);
             poller.Succeeded();
-            Thread.Sleep(1500);
-            Assert.Equal(1, ticks);
+            Assert.True(SpinWait.SpinUntil(() => ticks == 1, 3000));
         }
 
         [Fact]

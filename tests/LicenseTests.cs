@@ -107,10 +107,10 @@ namespace SOLNOTEC.Tests
             int raised = 0;
             LicenseKey check = new LicenseKey(driver, 1);
             check.onLicensed = () => Interlocked.Increment(ref raised);
-            Thread.Sleep(1500);
+            Assert.True(SpinWait.SpinUntil(() => raised >= 1, 5000));
             check.Dispose();
+            Thread.Sleep(200);
             int seen = raised;
-            Assert.True(seen >= 1);
             Thread.Sleep(1200);
             Assert.Equal(seen, raised);
         }
