@@ -56,6 +56,9 @@ namespace SOLNOTEC.Tests
             Assert.Null(apply(driver, "3008654321"));
             Thread.Sleep(500);
             Assert.Equal(1, cloud.server.loginPages);
+            Assert.Null(apply(driver, "3008123456"));
+            Assert.True(SpinWait.SpinUntil(() => device.ID == "101", 10000));
+            Assert.Equal(SOLNOTECGeneratorStatus.ready, device.status);
         }
 
         [Fact]

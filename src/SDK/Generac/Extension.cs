@@ -28,6 +28,7 @@ namespace SOLNOTEC.SDK.Generac
         private string savedPrefix = string.Empty;
         private string selectedID = string.Empty;
         private string connectionKey = string.Empty;
+        private bool disposed;
 
         /// <summary>
         /// The device and settings come from static factories because they must exist before the
@@ -69,6 +70,13 @@ namespace SOLNOTEC.SDK.Generac
         {
             onConsole?.Invoke("Generac Generator extension disposing");
             generac?.Dispose();
+            // Taken so a restart worker still inside the lock finishes first, and its link is
+            // disposed here too.
+            lock (generacLock)
+            {
+                disposed = true;
+                generac?.Dispose();
+            }
             deviceGenerator?.Dispose();
             base.Dispose();
         }
@@ -246,7 +254,14 @@ namespace SOLNOTEC.SDK.Generac
                 // disposed before a replacement is assigned.
                 lock (generacLock)
                 {
+                    // A worker that starts after Dispose builds no link.
+                    if (disposed)
+                    {
+                        return;
+                    }
                     generac?.Dispose();
+                    // The new link may ask for another generator, so the choice is made again.
+                    selectedID = string.Empty;
                     generac = new SOLNOTECGenerac();
                     g = generac;
                     generac.onConsole = isTesting ? (Action<string>)toConsole : null;
@@ -277,8 +292,8 @@ namespace SOLNOTEC.SDK.Generac
             {
                 return;
             }
-            // The first match fixes selectedID, and later calls ignore every other generator even
-            // if b changes.
+            // The first match fixes selectedID until the link is restarted, and later calls ignore
+            // every other generator.
             if (selectedID == string.Empty)
             {
                 if (!(b.Length == 0 || b.Equals(gg.Name, StringComparison.OrdinalIgnoreCase) || b.Equals(gg.SerialNumber, StringComparison.OrdinalIgnoreCase)))
