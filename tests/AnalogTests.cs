@@ -11,24 +11,25 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void PressRaisesAndLowersAndReleaseStops()
         {
-            SOLNOTECAnalog analog = new SOLNOTECAnalog { Max = 5, startTimer = 50 };
+            SOLNOTECAnalog analog = new SOLNOTECAnalog { Max = 5, startTimer = 50, incrementTimer = 20 };
             List<ushort> seen = new List<ushort>();
             analog.onAnalog += v => { lock (seen) seen.Add(v); };
             analog.Raise(true);
             Assert.Equal(1, analog.uShortValue);
-            Assert.True(SpinWait.SpinUntil(() => analog.uShortValue == 2, 3000));
+            // A hold keeps stepping until Max.
+            Assert.True(SpinWait.SpinUntil(() => analog.uShortValue == 5, 3000));
             Thread.Sleep(100);
             analog.Raise(false);
-            Assert.Equal(2, analog.uShortValue);
+            Assert.Equal(5, analog.uShortValue);
             analog.Lower(true);
             analog.Lower(false);
             Thread.Sleep(150);
-            Assert.Equal(1, analog.uShortValue);
+            Assert.Equal(4, analog.uShortValue);
             analog.uShortValue = 5;
             analog.Raise(true);
             Thread.Sleep(150);
             Assert.Equal(5, analog.uShortValue);
-            Assert.Equal(new ushort[] { 1, 2, 1, 5 }, seen);
+            Assert.Equal(new ushort[] { 1, 2, 3, 4, 5, 4, 5 }, seen);
         }
 
         [Fact]

@@ -220,7 +220,7 @@ namespace SOLNOTEC.Support
                     }
                     bool up = target > current;
                     // The timer id captured here lets a stopped or replaced ramp's pending tick
-                    // skip its update, because anVpAnalogKillTimer increments anTimerId.
+                    // do nothing, because anVpAnalogKillTimer increments anTimerId.
                     int cTimerId = anTimerId;
 
                     anTimer = new System.Timers.Timer(delay);
@@ -228,23 +228,27 @@ namespace SOLNOTEC.Support
                     anTimer.Elapsed +=
                        delegate
                        {
-                           // Clamping to target ensures the last step lands exactly on it and
-                           // never overshoots past ushort limits.
-                           if (up)
-                               current = (ushort)Math.Min(current + step, target);
-                           else
-                               current = (ushort)Math.Max(current - step, target);
-                           if (current == target)
+                           lock (anlock)
                            {
-                               anTimer.Stop();
-                               anTimer.Dispose();
-                               anTimer = null;
-                           }
-                           if (anTimerId == cTimerId)
-                           {
+                               if (anTimerId != cTimerId)
+                               {
+                                   return;
+                               }
+                               // Clamping to target ensures the last step lands exactly on it and
+                               // never overshoots past ushort limits.
+                               if (up)
+                                   current = (ushort)Math.Min(current + step, target);
+                               else
+                                   current = (ushort)Math.Max(current - step, target);
+                               if (current == target)
+                               {
+                                   anTimer.Stop();
+                                   anTimer.Dispose();
+                                   anTimer = null;
+                               }
                                anVpAnalogUpdate(current);
-                               anNotify();
                            }
+                           anNotify();
                        };
                     anTimer.Start();
                     return;
@@ -317,18 +321,26 @@ namespace SOLNOTEC.Support
                 if (anVpAnalogIncrement(raise))
                 {
                     int cTimerId = anTimerId;
-                    // The delay is at least 1 ms. The timer fires once after startTimer, so a hold
-                    // adds only one more step after the first.
+                    // The delay is at least 1 ms. The timer fires first after startTimer, then every
+                    // incrementTimer while the hold lasts and there is room to move.
                     anTimer = new System.Timers.Timer(Math.Max(startTimer, (ushort)1));
                     anTimer.AutoReset = false;
                     anTimer.Elapsed +=
                         delegate
                         {
-                            if (cTimerId == anTimerId)
+                            lock (anlock)
                             {
-                                anVpAnalogIncrement(raise);
-                                anNotify();
+                                if (cTimerId != anTimerId)
+                                {
+                                    return;
+                                }
+                                if (anVpAnalogIncrement(raise))
+                                {
+                                    anTimer.Interval = Math.Max(incrementTimer, (ushort)1);
+                                    anTimer.Start();
+                                }
                             }
+                            anNotify();
                         };
                     anTimer.Start();
                 }
