@@ -180,7 +180,8 @@ namespace SOLNOTEC.Devices
                 // unlinked.
                 this.isLinked = false;
                 
-                // Auth0 service setup
+                // Auth0 service setup; the previous one is released first
+                this.auth0?.Dispose();
                 this.auth0                     = new SOLNOTEC.Support.SOLNOTECAuth0(ai.gi(-1530462791), ai.gi(-1530462760), ai.gi(-1530462721), ai.gi(-1530462888), ai.gi(-1530462851));
                 // The Auth0 settings must be assigned before Link is called, which uses them.
                 this.auth0.useDPoP              = true;
@@ -405,17 +406,18 @@ namespace SOLNOTEC.Devices
             
             // Discovery runs on every tick, so units added to the account later are picked up
             // without relinking.
+            SOLNOTEC.Support.SOLNOTECPolling current = this.poller;
             bool success = Discover();
-            // Stop or Dispose may have cleared the poller while Discover was running; in that case
-            // the result is dropped.
-            if (this.poller == null) { return; }
+            // Stop, Dispose or a new Link may have cleared or replaced the poller while Discover
+            // was running; in that case the result is dropped.
+            if (current == null || current != this.poller) { return; }
             if (success) 
             { 
-                this.poller.Succeeded(); 
+                current.Succeeded(); 
             }
             else 
             { 
-                this.poller.Failed(); 
+                current.Failed(); 
             }
             
             // Recompute the interval and restart the poller if it changed.
@@ -426,7 +428,7 @@ namespace SOLNOTEC.Devices
             {
                 this.onConsole?.Invoke(string.Format(ai.gi(-1530465879),next));
                 this.pollInterval = next;
-                this.poller.Start(next);
+                current.Start(next);
             }
         }
 

@@ -19,6 +19,7 @@ namespace SOLNOTEC.Support
         private int seconds;
         private int failures;
         private int busy;
+        private bool disposed;
 
         public void Start(int seconds)
         {
@@ -47,6 +48,9 @@ namespace SOLNOTEC.Support
         {
             lock (this)
             {
+                // A disposed poller is not armed again by a round that ends after Dispose.
+                if (disposed)
+                    return;
                 long period = (seconds * 1000L) << failures;
                 timer = timer ?? new Timer(tick);
                 timer.Change(period, period);
@@ -76,6 +80,7 @@ namespace SOLNOTEC.Support
         {
             lock (this)
             {
+                disposed = true;
                 timer?.Dispose();
                 timer = null;
             }
