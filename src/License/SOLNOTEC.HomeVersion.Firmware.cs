@@ -6,6 +6,6 @@ namespace SOLNOTEC.License
 		private const string c_toplevelFirmware = "Cntrl Eng [v";
 		private const string c_baseFirmware = "[v";
 		// Group 1 the whole version, 2 the major and 3 the minor number.
-		private const string _u3 = @"((\d+)\.(\d+)(?:\.\d+)*)";
+		private const string c_versionPattern = @"((\d+)\.(\d+)(?:\.\d+)*)";
 	}
 }

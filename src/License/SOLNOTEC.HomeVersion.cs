@@ -77,7 +77,7 @@ namespace SOLNOTEC.License
 			};
 			foreach (string p in pattern)
 			{
-				match = Regex.Match( s ?? string.Empty, Regex.Escape(p) + _u3);
+				match = Regex.Match( s ?? string.Empty, Regex.Escape(p) + c_versionPattern);
 				if (match.Success)
 					break;
 			}
