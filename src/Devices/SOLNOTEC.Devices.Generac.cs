@@ -286,7 +286,7 @@ namespace SOLNOTEC.Devices
                         continue;
                     }
                     // 429 = rate limited; log it without raising an error.
-                    if (status.HasValue && status.Value == (HttpStatusCode)429)
+                    if (status.HasValue && status.Value == HttpStatusCode.TooManyRequests)
                     {
                         onConsole?.Invoke(ai.gi(-1530462458) + request + ai.gi(-1530462411));
                         return default(T);
