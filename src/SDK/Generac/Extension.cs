@@ -149,12 +149,12 @@ namespace SOLNOTEC.SDK.Generac
         /// Stores the value under a prefix line, "prefix\nvalue", so retrieveDevice can reject a
         /// saved entry that belongs to another prefix.
         /// </summary>
-        private void storeDevice(string a)
+        private void storeDevice(string value)
         {
             onConsole?.Invoke("Generac Generator storeDevice");
             try
             {
-                nd.storeSaved("SAVED_License_URL", savedPrefix + "\n" + a, ConfigurationController);
+                nd.storeSaved("SAVED_License_URL", savedPrefix + "\n" + value, ConfigurationController);
             }
             catch (Exception e)
             {
@@ -164,15 +164,15 @@ namespace SOLNOTEC.SDK.Generac
 
         /// <summary>
         /// Returns empty when there is no newline, when the prefix is empty (newline at index 0),
-        /// or when the prefix differs ignoring case. For example, "abc\n123" with a = "ABC" yields
-        /// "123".
+        /// or when the prefix differs ignoring case. For example, "abc\n123" with prefix "ABC"
+        /// yields "123".
         /// </summary>
-        private string retrieveDevice(string a)
+        private string retrieveDevice(string prefix)
         {
             onConsole?.Invoke("Generac Generator retrieveDevice");
             string s = nd.getSaved<string>("SAVED_License_URL", string.Empty) ?? string.Empty;
             int x = s.IndexOf('\n');
-            if (x <= 0 || !s.Substring(0, x).Equals(a, StringComparison.OrdinalIgnoreCase))
+            if (x <= 0 || !s.Substring(0, x).Equals(prefix, StringComparison.OrdinalIgnoreCase))
             {
                 return string.Empty;
             }
@@ -227,11 +227,11 @@ namespace SOLNOTEC.SDK.Generac
         private void updateDevice()
         {
             onConsole?.Invoke("Generac Generator updateDevice");
-            string url = (nd.getString("PROP_System_Serial_Number") ?? string.Empty).Trim();
+            string serialNumber = (nd.getString("PROP_System_Serial_Number") ?? string.Empty).Trim();
             string user = nd.getString("PROP_UI_Manufacturer") ?? string.Empty;
             string pass = (nd.getString("PROP_UI_Model") ?? string.Empty).Trim();
             // Newline separators keep different field splits from producing the same key.
-            string key = url + "\n" + user + "\n" + pass;
+            string key = serialNumber + "\n" + user + "\n" + pass;
             if (key == connectionKey && generac != null && generac.isLinked)
             {
                 return;
@@ -239,7 +239,7 @@ namespace SOLNOTEC.SDK.Generac
             // The key is recorded before the emptiness check, so an incomplete entry is not
             // retried until a field changes.
             connectionKey = key;
-            if (url.Length == 0 || user.Length == 0)
+            if (serialNumber.Length == 0 || user.Length == 0)
             {
                 onConsole?.Invoke("updateDevice done, not enough values to start");
                 return;
@@ -267,8 +267,8 @@ namespace SOLNOTEC.SDK.Generac
                     generac.onConsole = isTesting ? (Action<string>)toConsole : null;
                     generac.onException = onException;
                     // Each generator reported is matched against the serial number asked for.
-                    generac.onAdd = (d) => handleDevice(d, url);
-                    generac.onUpdate = (d) => handleDevice(d, url);
+                    generac.onAdd = (d) => handleDevice(d, serialNumber);
+                    generac.onUpdate = (d) => handleDevice(d, serialNumber);
                     generac.Link(user, pass);
                 }
                 // Only the worker whose link is still current calls update(); a worker superseded
@@ -281,13 +281,13 @@ namespace SOLNOTEC.SDK.Generac
         }
 
         /// <summary>
-        /// Called for every generator the account reports and for each refresh. b is the requested
-        /// name or serial number; empty means take the first one reported.
+        /// Called for every generator the account reports and for each refresh. requested is the
+        /// name or serial number asked for; empty means take the first one reported.
         /// </summary>
-        private void handleDevice(SOLNOTECBaseDevice a, string b)
+        private void handleDevice(SOLNOTECBaseDevice reported, string requested)
         {
-            onConsole?.Invoke(string.Format("{0} onDevice {1}", "Generac Generator", a));
-            GeneracGenerator gg = a as GeneracGenerator;
+            onConsole?.Invoke(string.Format("{0} onDevice {1}", "Generac Generator", reported));
+            GeneracGenerator gg = reported as GeneracGenerator;
             if (gg == null)
             {
                 return;
@@ -296,7 +296,7 @@ namespace SOLNOTEC.SDK.Generac
             // every other generator.
             if (selectedID == string.Empty)
             {
-                if (!(b.Length == 0 || b.Equals(gg.Name, StringComparison.OrdinalIgnoreCase) || b.Equals(gg.SerialNumber, StringComparison.OrdinalIgnoreCase)))
+                if (!(requested.Length == 0 || requested.Equals(gg.Name, StringComparison.OrdinalIgnoreCase) || requested.Equals(gg.SerialNumber, StringComparison.OrdinalIgnoreCase)))
                 {
                     return;
                 }
