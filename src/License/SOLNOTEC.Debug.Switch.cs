@@ -123,9 +123,9 @@ namespace SOLNOTEC.License
             Logger.Log(message);
         }
 
-        private void consoleLog(string a)
+        private void consoleLog(string message)
         {
-            CrestronConsole.PrintLine(_module + ": " + a);
+            CrestronConsole.PrintLine(_module + ": " + message);
         }
     }
 }

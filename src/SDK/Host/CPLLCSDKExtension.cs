@@ -70,9 +70,9 @@ namespace SOLNOTEC.SDK.Host
             return debugSwitch;
         }
 
-        internal void setDebugSwitch(SOLNOTECDebugSwitch a)
+        internal void setDebugSwitch(SOLNOTECDebugSwitch value)
         {
-            debugSwitch = a;
+            debugSwitch = value;
         }
 
         internal SOLNOTECLogger getLogger()
@@ -112,18 +112,18 @@ namespace SOLNOTEC.SDK.Host
         /// Called by the debug switch. It propagates the new state to the settings, the switch's
         /// console and nd, then to the subclass through debuggingChanged.
         /// </summary>
-        private void debuggingChange(bool a)
+        private void debuggingChange(bool on)
         {
-            isTesting = a;
-            Settings.isTesting = a;
-            getDebugSwitch().onConsole = a ? (Action<string>)toConsole : null;
-            onConsole?.Invoke(string.Format("debuggingChange {0} {1}", a, nd != null));
+            isTesting = on;
+            Settings.isTesting = on;
+            getDebugSwitch().onConsole = on ? (Action<string>)toConsole : null;
+            onConsole?.Invoke(string.Format("debuggingChange {0} {1}", on, nd != null));
             // nd may still be null if the switch fires before the node exists.
             if (nd != null)
             {
-                nd.onConsole = a ? (Action<string>)toConsole : null;
+                nd.onConsole = on ? (Action<string>)toConsole : null;
             }
-            debuggingChanged(a);
+            debuggingChanged(on);
         }
 
         /// <summary>
