@@ -18,26 +18,26 @@ namespace SOLNOTEC.Support
             // reading it and swapping it.
             add
             {
-                SOLNOTECAnalogChanged z = _onAnalog;
+                SOLNOTECAnalogChanged current = _onAnalog;
                 SOLNOTECAnalogChanged originalValue;
                 do
                 {
-                    originalValue = z;
+                    originalValue = current;
                     SOLNOTECAnalogChanged newValue = originalValue + value;
-                    z = Interlocked.CompareExchange(ref _onAnalog, newValue, originalValue);
-                } while (z != originalValue);
+                    current = Interlocked.CompareExchange(ref _onAnalog, newValue, originalValue);
+                } while (current != originalValue);
             }
 
             remove
             {
-                SOLNOTECAnalogChanged z = _onAnalog;
+                SOLNOTECAnalogChanged current = _onAnalog;
                 SOLNOTECAnalogChanged originalValue;
                 do
                 {
-                    originalValue = z;
+                    originalValue = current;
                     SOLNOTECAnalogChanged newValue = originalValue - value;
-                    z = Interlocked.CompareExchange(ref _onAnalog, newValue, originalValue);
-                } while (z != originalValue);
+                    current = Interlocked.CompareExchange(ref _onAnalog, newValue, originalValue);
+                } while (current != originalValue);
             }
         }
 
@@ -292,7 +292,7 @@ namespace SOLNOTEC.Support
             {
                 return outLow;
             }
-            return (short)(((float)(value - inLow) / (float)(inHigh - inLow) * (outHigh - outLow)) + outLow);
+            return (short)(((float)(value - inLow) / (inHigh - inLow) * (outHigh - outLow)) + outLow);
         }
 
         public ushort IncrementCrestron(ushort percentage)
@@ -351,19 +351,19 @@ namespace SOLNOTEC.Support
         private bool anVpAnalogIncrement(bool raise)
         {
             ushort value = uShortValue;
-            ushort value_n;
+            ushort newValue;
             if (raise)
             {
-                value_n = (value < Max) ? (ushort)(value + 1) : Max;
+                newValue = (value < Max) ? (ushort)(value + 1) : Max;
             }
             else
             {
-                value_n = (value > Min) ? (ushort)(value - 1) : Min;
+                newValue = (value > Min) ? (ushort)(value - 1) : Min;
             }
-            anVpAnalogUpdate(value_n);
+            anVpAnalogUpdate(newValue);
             // True while there is still room to move, so the repeat timer is started only when not
             // already at Min or Max.
-            return raise ? (value_n < Max) : (value_n > Min);
+            return raise ? (newValue < Max) : (newValue > Min);
         }
 
         /// <summary>
